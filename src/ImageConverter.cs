@@ -40,4 +40,14 @@ namespace IfcImage
             return new ImageConversionUpdate { StatusText = text };
         }
     }
+
+    /// <summary>
+    /// An engine failure that carries its cause; Program shows the cause's message to the user.
+    /// </summary>
+    internal sealed class ImageEngineException : Exception
+    {
+        public ImageEngineException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
 }

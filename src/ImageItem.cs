@@ -3,6 +3,19 @@ using System.IO;
 
 namespace IfcImage
 {
+    /// <summary>
+    /// Ready comes first, so a newly queued ImageItem starts out Ready.
+    /// </summary>
+    enum ImageItemState
+    {
+        Ready,
+        Analyzing,
+        Converting,
+        Done,
+        Failed,
+        Canceled
+    }
+
     // A single queued image. Status fields are set by the conversion worker; FileName / StatusText / SubText
     // only read so the list can render them directly.
     sealed class ImageItem
