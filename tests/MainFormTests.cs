@@ -165,5 +165,14 @@ namespace IfcImage.Tests
             Assert.Null(ImageOutputFormats.ById("nope"));
             Assert.Null(ImageOutputFormats.ById(" "));
         }
+
+        [Fact]
+        public void CardSizesAreShownInBinaryUnits()
+        {
+            Assert.Equal("512 B", Theme.FormatBytes(512));
+            Assert.Equal("1.5 KB", Theme.FormatBytes(1536));
+            Assert.Equal("3.3 MB", Theme.FormatBytes(3500000));
+            Assert.Equal("2 GB", Theme.FormatBytes(2L * 1024 * 1024 * 1024));
+        }
     }
 }
