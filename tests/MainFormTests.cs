@@ -1,6 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -154,6 +156,62 @@ namespace IfcImage.Tests
                 timer.Dispose();
                 Assert.True(seen);
                 Assert.Empty(Application.OpenForms.OfType<AboutDialog>());
+            }
+        }
+
+        [Fact]
+        public void ResultsShowTheErrorAndOpenExplorer()
+        {
+            string folder = TestSupport.NewFolder();
+            string bad = Path.Combine(folder, "broken.png");
+            File.WriteAllText(bad, "not an image");
+            // An explorer.exe of the test's own, first on PATH, notes each call it gets in a file.
+            string tools = TestSupport.NewFolder();
+            string explorer = Path.Combine(tools, "explorer.exe");
+            string calls = Path.Combine(tools, "calls.txt");
+            File.WriteAllText(explorer, "#!/bin/sh\necho \"$*\" >> \"" + calls + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + explorer + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
+            try
+            {
+                using (MainForm form = Open(TestSupport.Picture(folder, "a.png", 8, 8), bad))
+                {
+                    Press(form, Keys.Control | Keys.Enter);
+                    TestSupport.Pump(() => ConvertButton(form).Text == "Convert to JPEG");
+                    FileCard done = TestSupport.All<FileCard>(form)[0];
+                    FileCard failed = TestSupport.All<FileCard>(form)[1];
+
+                    // Mono's message box paints its text; it keeps it in the field msgbox_text.
+                    string message = null;
+                    System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+                    timer.Tick += delegate
+                    {
+                        Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Conversion failed");
+                        if (box == null || !box.Visible) return;
+                        timer.Stop();
+                        message = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                        box.Close();
+                    };
+                    timer.Start();
+                    TestSupport.Call(failed, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 10, failed.Height / 2, 0));
+                    timer.Dispose();
+                    Assert.Contains(bad, message);
+                    Assert.Contains("Unsupported or damaged image file.", message);
+
+                    TestSupport.Call(done, "LayoutParts");
+                    Rectangle open = (Rectangle)typeof(FileCard).GetField("_openBounds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(done);
+                    TestSupport.Call(done, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, open.X + open.Width / 2, open.Y + open.Height / 2, 0));
+                    TestSupport.Pump(() => File.Exists(calls) && File.ReadAllLines(calls).Length == 1);
+                    LinkLabel link = TestSupport.All<LinkLabel>(form).First(l => l.Text == "Open output folder");
+                    TestSupport.Call(link, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0]));
+                    TestSupport.Pump(() => File.ReadAllLines(calls).Length == 2);
+                    Assert.Equal(new[] { "/select," + Path.Combine(folder, "a.jpg"), folder }, File.ReadAllLines(calls));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
             }
         }
 
