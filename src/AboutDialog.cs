@@ -247,7 +247,10 @@ namespace IfcImage
             {
                 // Shell execution passes both web and mailto targets to their default handlers. If
                 // no handler exists, the failure is ignored and nothing opens.
-                Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
+                // The started process is not watched, so its handle is released at once.
+                using (Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true }))
+                {
+                }
             }
             catch
             {

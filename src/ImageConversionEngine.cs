@@ -472,7 +472,9 @@ namespace IfcImage
                 RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8,
-                WorkingDirectory = workingDirectory
+                // Relative paths in the arguments resolve as File.Exists resolved them, against
+                // the process's current directory, not the engine folder.
+                WorkingDirectory = Environment.CurrentDirectory
             };
             // Keep ImageMagick self-contained: its configuration comes from the engine folder.
             psi.EnvironmentVariables["MAGICK_HOME"] = workingDirectory;
