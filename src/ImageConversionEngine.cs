@@ -454,7 +454,7 @@ namespace IfcImage
             return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
         }
 
-        static ProcessOutcome RunProcess(string executable, string workingDirectory, string arguments, CancellationToken token, int timeoutMs)
+        static ProcessOutcome RunProcess(string executable, string engineDirectory, string arguments, CancellationToken token, int timeoutMs)
         {
             var outcome = new ProcessOutcome();
             var stderr = new StringBuilder();
@@ -477,8 +477,8 @@ namespace IfcImage
                 WorkingDirectory = Environment.CurrentDirectory
             };
             // Keep ImageMagick self-contained: its configuration comes from the engine folder.
-            psi.EnvironmentVariables["MAGICK_HOME"] = workingDirectory;
-            psi.EnvironmentVariables["MAGICK_CONFIGURE_PATH"] = workingDirectory;
+            psi.EnvironmentVariables["MAGICK_HOME"] = engineDirectory;
+            psi.EnvironmentVariables["MAGICK_CONFIGURE_PATH"] = engineDirectory;
             string tempDir = Path.Combine(Path.GetTempPath(), "IFC NXT", "tmp");
             // If the temp folder cannot be created, the variable is left unset and ImageMagick
             // keeps its own temporary location.
