@@ -59,7 +59,7 @@ namespace IfcImage
         // Combines the preset's arguments with the format's extra arguments.
         public string BuildQualityArguments(ImageQualityPreset quality)
         {
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             // Preset arguments come first, then the format's extras, joined by one space. If both
             // are blank the result is empty and BuildArguments adds no options.
             if (quality != null && !string.IsNullOrWhiteSpace(quality.Arguments)) parts.Add(quality.Arguments.Trim());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -188,7 +189,7 @@ namespace IfcImage
             // The first entry whose Id matches wins, so Ids must stay unique. Extensions are not
             // unique here: both "tiff" and "ptif" write ".tif". The id is not trimmed, so " png"
             // matches nothing and returns null.
-            return System.Linq.Enumerable.FirstOrDefault(All, f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase));
+            return All.FirstOrDefault(f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase));
         }
     }
 

@@ -1063,7 +1063,6 @@ namespace IfcImage
             _overallBar.Value = Math.Max(0, Math.Min(100, percent));
             _progressLabel.Text = _overallBar.Value + "%";
             _overallBar.BarColor = summary.Failed > 0 || summary.WasCanceled ? Theme.Warning : Theme.Success;
-            _showOverall = true;
             LayoutFooter();
 
             // The folder opened later is chosen in this order: the engine's last output folder,
@@ -1080,8 +1079,7 @@ namespace IfcImage
             {
                 _lastOutputFolder = Path.GetDirectoryName(_items[0].InputPath);
             }
-            _openFolderLink.Enabled = !String.IsNullOrEmpty(_lastOutputFolder) && Directory.Exists(_lastOutputFolder);
-            SetOpenFolderEnabled(_openFolderLink.Enabled);
+            SetOpenFolderEnabled(!String.IsNullOrEmpty(_lastOutputFolder) && Directory.Exists(_lastOutputFolder));
 
             if (summary.WasCanceled)
             {
